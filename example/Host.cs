@@ -34,8 +34,8 @@ public class Host
     public readonly Backend backend;
     public MultiplayerCanvasItemsController canvas;
     public MultiplayerManager manager;
-    public Animator rifle;
-    public GameObject aimContainer, rayEmitter, hitMarker, targetContainer;
+    public GameObject rayEmitter, hitMarker;
+    GameObject targetContainer;
     public readonly List<GameObject> targets = new List<GameObject>();
 
     /// <summary>
@@ -46,6 +46,7 @@ public class Host
     {
         Engine.Reset();
         if (online) backend = new Backend();
+        // Offline, the proxy is a closed port on this machine
         HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + (online ? backend.port : 1));
 
         // A fresh device: the game's globals as the menu scene leaves them
@@ -75,7 +76,7 @@ public class Host
         canvas.opponentNameTitle.text = "Opponent:";
 
         GameObject main = new GameObject("main");
-        rifle = main.AddComponent<Animator>();
+        Animator rifle = main.AddComponent<Animator>();
         rifle.transitions = new Dictionary<string, string>
         {
             ["scopeIn"] = "postScope", ["scopeOut"] = "idle", ["doneReloading"] = "idle", ["reload"] = "reloading",
@@ -113,7 +114,7 @@ public class Host
         // the ray emitter at the zoomed camera's place, looking down the range (towards -z).
         manager.cam = new GameObject("camera");
         manager.camAnim = manager.cam.AddComponent<Animator>();
-        manager.aimContainer = aimContainer = new GameObject("aim");
+        GameObject aimContainer = manager.aimContainer = new GameObject("aim");
         aimContainer.transform.position = new Vector3(98f, 56f, 588);
         rayEmitter = new GameObject("ray emitter");
         rayEmitter.transform.parent = aimContainer.transform;
@@ -128,7 +129,7 @@ public class Host
         raycastHandler.hitSound = manager.hitSound;
 
         // Three targets on poles, the middle one straight ahead of the scope, and a backdrop behind
-        manager.targetContainer = targetContainer = new GameObject("targets");
+        targetContainer = manager.targetContainer = new GameObject("targets");
         for (int i = 0; i < 3; i++)
         {
             float x = 1.2f + 9 * (i - 1);
@@ -161,9 +162,16 @@ public class Host
         Input.touches = new Touch[0];
     }
 
+    // The frame with the touches, then the next one, whose Update shows what they did
+    void Touches(params Touch[] touches)
+    {
+        Frame(touches);
+        Frame();
+    }
+
     /// <summary>
-    /// Buttons: find, cancel, menu, zoom, quit, stay, ok, next, prev. Touches, a frame each: drag DX DY,
-    /// fire. Time: wait S. The opponent, as Play Games delivers it: join NAME, nomatch, hit, miss,
+    /// Buttons: find, cancel, menu, zoom, quit, stay, ok, next, prev. Touches, a frame each and the one
+    /// after it: drag DX DY, fire. Time: wait S. The opponent, as Play Games delivers it: join NAME, nomatch, hit, miss,
     /// finish S, leave, drop.
     /// </summary>
     public void Do(string command)
@@ -183,8 +191,8 @@ public class Host
             case "ok": canvas.hideNetworkErrorPopup(); break;
             case "next": manager.nextMultiplayerStep(); break;
             case "prev": manager.prevMultiplayerStep(); break;
-            case "drag": Frame(new Touch { phase = TouchPhase.Moved, deltaPosition = new Vector2(Number(1), Number(2)) }); break;
-            case "fire": Frame(new Touch(), new Touch()); break;
+            case "drag": Touches(new Touch { phase = TouchPhase.Moved, deltaPosition = new Vector2(Number(1), Number(2)) }); break;
+            case "fire": Touches(new Touch(), new Touch()); break;
             case "wait":
                 for (float t = 0; t < Number(1); t += FrameSeconds) Frame();
                 break;

@@ -98,7 +98,6 @@ public class MultiplayerTests
         host.Do("fire");
         host.Do("wait 0.8");
         host.Do("fire");
-        host.Do("wait 0.1");
         Assert.Equal("Ammo: 3/5", host.canvas.ammoText.text);
     }
 
@@ -206,9 +205,9 @@ public class MultiplayerTests
         Assert.Equal(1f, host.hitMarker.transform.localScale.x, 1);
         Assert.Equal(new byte[] { 1, (byte)'U', RaycastHandlerMulti.MISS }, Room.sent.Last());
         Assert.Equal("event YOUR_EVENT_ID_4 +1", PlayGamesPlatform.Instance.reported.Last());
+        Assert.Equal("Ammo: 2/3", host.canvas.ammoText.text);
 
         host.Do("wait 1.6");
-        Assert.Equal("Ammo: 2/3", host.canvas.ammoText.text);
         Aim(host, target.transform.position);
         host.Do("fire");
         Assert.Equal(Color.green, MarkerColour(host));
