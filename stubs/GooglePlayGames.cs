@@ -26,7 +26,7 @@ namespace GooglePlayGames
         PlayGamesPlatform()
         {
             localUser = new LocalUser(this);
-            Events = new EventsClient(reported);
+            Events = new EventsClient(Record);
         }
 
         /// <summary>Makes a new platform the active one.</summary>
@@ -43,9 +43,14 @@ namespace GooglePlayGames
 
         void Report(string what, Action<bool> callback)
         {
+            Record(what);
+            callback(true);
+        }
+
+        void Record(string what)
+        {
             reported.Add(what);
             Debug.Log("Play Games: " + what);
-            callback(true);
         }
 
         class LocalUser : ILocalUser
@@ -67,14 +72,10 @@ namespace GooglePlayGames
 
     public class EventsClient
     {
-        readonly List<string> reported;
-        internal EventsClient(List<string> reported) { this.reported = reported; }
+        readonly Action<string> record;
+        internal EventsClient(Action<string> record) { this.record = record; }
 
-        public void IncrementEvent(string eventId, uint stepsToIncrement)
-        {
-            reported.Add("event " + eventId + " +" + stepsToIncrement);
-            Debug.Log("Play Games: event " + eventId + " +" + stepsToIncrement);
-        }
+        public void IncrementEvent(string eventId, uint stepsToIncrement) => record("event " + eventId + " +" + stepsToIncrement);
     }
 
     /// <summary>

@@ -17,9 +17,9 @@ public class MultiplayerTests
 
     static RealTimeMultiplayerClient Room => PlayGamesPlatform.Instance.RealTime;
 
-    static Host Open(Action<Backend> setUp = null, string account = "Alice", bool online = true)
+    static Host Open(Action<Backend> setUp = null, string account = "Alice")
     {
-        Host host = new Host(account, online);
+        Host host = new Host(account);
         setUp?.Invoke(host.backend);
         host.Do("wait 1");
         return host;
