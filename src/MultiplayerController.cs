@@ -145,9 +145,8 @@ public class MultiplayerController:RealTimeMultiplayerListener {
             // start the game!
             lobbyListener.hideLobbyDialog();
             multiplayerManager.multiplayerStep = MultiplayerManager.STARTING;
-            // Finds the opponent by comparing display names. If both players share a display name,
-            // Find returns null and reading DisplayName throws.
-            Participant participant = PlayGamesPlatform.Instance.RealTime.GetConnectedParticipants().Find(p => p.DisplayName != getUserDisplayName());
+            // Finds the opponent as the participant who is not this player.
+            Participant participant = PlayGamesPlatform.Instance.RealTime.GetConnectedParticipants().Find(p => p.ParticipantId != PlayGamesPlatform.Instance.RealTime.GetSelf().ParticipantId);
             multiplayerManager.opponentName = participant.DisplayName;
             multiplayerManager.setMultiplayerAssets();
         } else {

@@ -209,7 +209,7 @@ public class MultiplayerManager : MonoBehaviour
 
         #region CODE THAT CHECKS FOR WIN CONDITIONS
 
-        if ( myHits >= 3 ) 
+        if ( myHits >= 3 && multiplayerStep == PLAYING ) 
         {
             _finishTimes["player"] = timePlayed;
 
@@ -770,11 +770,11 @@ public class MultiplayerManager : MonoBehaviour
     public void randomizeEnvironmentFactors ( ) {
         
         windDirection = (uint)Mathf.Round((float)UnityEngine.Random.Range(0, 2));
-        distance = (uint)Mathf.Round(UnityEngine.Random.Range(minDistance, maxDistance + 1));
-        elevation = (uint)Mathf.Round(UnityEngine.Random.Range(minElevation, maxElevation + 1));
-        temperature = (uint)Mathf.Round(UnityEngine.Random.Range(minTemperature, maxTemperature + 1));
-        windSpeed = (uint)Mathf.Round(UnityEngine.Random.Range(minWindSpeed, maxWindSpeed + 1));
-        airbornParticulate = (uint)Mathf.Round(UnityEngine.Random.Range(minAirbornParticulate, maxAirbornParticulate + 1));
+        distance = (uint)Mathf.Round(UnityEngine.Random.Range((int)minDistance, (int)maxDistance + 1));
+        elevation = (uint)Mathf.Round(UnityEngine.Random.Range((int)minElevation, (int)maxElevation + 1));
+        temperature = (uint)Mathf.Round(UnityEngine.Random.Range((int)minTemperature, (int)maxTemperature + 1));
+        windSpeed = (uint)Mathf.Round(UnityEngine.Random.Range((int)minWindSpeed, (int)maxWindSpeed + 1));
+        airbornParticulate = (uint)Mathf.Round(UnityEngine.Random.Range((int)minAirbornParticulate, (int)maxAirbornParticulate + 1));
 
         canvasItemsController.setEnvVariablesText(stringifyEnvironmentalFactors());
 

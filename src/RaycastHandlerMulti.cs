@@ -100,7 +100,8 @@ public class RaycastHandlerMulti : MonoBehaviour
         v_angle *= multiplayerManager.environmentEffectMultiplier;
         h_angle *= multiplayerManager.environmentEffectMultiplier;
 
-        // X is pitch and Y is yaw about the emitter's forward.
+        // X is pitch and Y is yaw about the world's axes, as the aim turns in MultiplayerManager:
+        // the emitter looks down -z, so the negative pitches above lower the shot.
         direction = Quaternion.Euler(v_angle, h_angle, 0) * direction;
 
         // If nothing lies within 1000 units, the marker stays put and no result is sent.

@@ -87,13 +87,15 @@ namespace GooglePlayGames
         public RealTimeMultiplayerListener listener;
         public readonly List<Participant> participants = new List<Participant>();
         public readonly List<byte[]> sent = new List<byte[]>();
+        Participant self;
 
         public void CreateQuickGame(uint minOpponents, uint maxOpponents, uint variant, RealTimeMultiplayerListener listener)
         {
             this.listener = listener;
             ILocalUser user = PlayGamesPlatform.Instance.localUser;
             participants.Clear();
-            participants.Add(new Participant(user.userName, user.id));
+            // A participant id is the player's own in this room, not the player id
+            participants.Add(self = new Participant(user.userName, "p_" + user.id));
             Debug.Log("Play Games: quick game requested");
         }
 
@@ -112,6 +114,7 @@ namespace GooglePlayGames
         }
 
         public List<Participant> GetConnectedParticipants() => new List<Participant>(participants);
+        public Participant GetSelf() => self;
     }
 }
 

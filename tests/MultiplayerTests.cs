@@ -306,7 +306,7 @@ public class MultiplayerTests
             host.Do("wait 1.6");
         }
         Assert.Equal("You win!", host.canvas.gameoverText.text);
-        Assert.Contains(Room.sent, message => message.Length == 6 && message[1] == 'F');
+        Assert.Single(Room.sent, message => message.Length == 6 && message[1] == 'F');
     }
 
     [Fact]
