@@ -887,9 +887,9 @@ public class MultiplayerManager : MonoBehaviour
 
     #region CODE TO SEND UP AND RETRIEVE RESULTS TO/FROM BACKEND
 
-    public IEnumerator setGameoverStatsText ( string arg ) {
+    public IEnumerator setGameoverStatsText ( string outcome ) {
 
-        if ( arg == "win" ) {
+        if ( outcome == "win" ) {
             using ( WWW recordWinResponse = new WWW("http://torrevex.example/usapi/v1/recordWin.php?username=" + multiplayerController.getLocalPlayerId()) ) {
                 yield return recordWinResponse;
                 Debug.Log("the text of the response is " + recordWinResponse.text);
@@ -910,7 +910,7 @@ public class MultiplayerManager : MonoBehaviour
 
             canvasItemsController.setGameoverStatsText(gameOverText);
         }
-        else if ( arg == "lose" ) {
+        else if ( outcome == "lose" ) {
             using ( WWW recordLossResponse = new WWW("http://torrevex.example/usapi/v1/recordLoss.php?username=" + multiplayerController.getLocalPlayerId()) ) {
                 yield return recordLossResponse;
                 Debug.Log("the text of the response is " + recordLossResponse.text);
