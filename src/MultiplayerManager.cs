@@ -769,12 +769,12 @@ public class MultiplayerManager : MonoBehaviour
 
     public void randomizeEnvironmentFactors ( ) {
         
-        windDirection = (uint)Mathf.Round((float)UnityEngine.Random.Range(0, 2));
-        distance = (uint)Mathf.Round(UnityEngine.Random.Range((int)minDistance, (int)maxDistance + 1));
-        elevation = (uint)Mathf.Round(UnityEngine.Random.Range((int)minElevation, (int)maxElevation + 1));
-        temperature = (uint)Mathf.Round(UnityEngine.Random.Range((int)minTemperature, (int)maxTemperature + 1));
-        windSpeed = (uint)Mathf.Round(UnityEngine.Random.Range((int)minWindSpeed, (int)maxWindSpeed + 1));
-        airbornParticulate = (uint)Mathf.Round(UnityEngine.Random.Range((int)minAirbornParticulate, (int)maxAirbornParticulate + 1));
+        windDirection = (uint)UnityEngine.Random.Range(0, 2);
+        distance = (uint)UnityEngine.Random.Range((int)minDistance, (int)maxDistance + 1);
+        elevation = (uint)UnityEngine.Random.Range((int)minElevation, (int)maxElevation + 1);
+        temperature = (uint)UnityEngine.Random.Range((int)minTemperature, (int)maxTemperature + 1);
+        windSpeed = (uint)UnityEngine.Random.Range((int)minWindSpeed, (int)maxWindSpeed + 1);
+        airbornParticulate = (uint)UnityEngine.Random.Range((int)minAirbornParticulate, (int)maxAirbornParticulate + 1);
 
         canvasItemsController.setEnvVariablesText(stringifyEnvironmentalFactors());
 
